@@ -42,11 +42,12 @@ sealed class Host : IDisposable
 
     internal static string Player(int pid, string flags = "v") { return Window(PlayerHandle, pid, "Chrome_WidgetWin_1", 0x8, flags, new Rectangle(900, 600, 320, 180), "Streamer — Twitch"); }
 
-    // A full-screen foreground window of pid, and the cursor: hidden or shown, at x, y, confined or not.
-    internal string[] Foreground(int pid, bool hidden, bool confined, int x = 100, int y = 100)
+    // The player line, a full-screen foreground window of pid, and the cursor: hidden or shown, at
+    // x, y, confined by the clip rectangle or not.
+    internal void Write(string player, int pid, bool hidden, bool confined, int x = 100, int y = 100)
     {
-        return new[] { Window(GameHandle, pid, "GameWindow", 0, "v", Screen, "Jeu"), $"foreground 0x{GameHandle:x}", $"cursor {(hidden ? 0 : 1)} {x} {y}",
-            confined ? $"clip {Screen.Left + 1} {Screen.Top + 1} {Screen.Right - 1} {Screen.Bottom - 1}" : "clip none" };
+        Write(player, Window(GameHandle, pid, "GameWindow", 0, "v", Screen, "Jeu"), $"foreground 0x{GameHandle:x}", $"cursor {(hidden ? 0 : 1)} {x} {y}",
+            confined ? $"clip {Screen.Left + 1} {Screen.Top + 1} {Screen.Right - 1} {Screen.Bottom - 1}" : "clip none");
     }
 
     internal MainForm Open(bool background = false)

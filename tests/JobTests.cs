@@ -52,12 +52,11 @@ public class JobTests
         using (var host = new Host())
         {
             int chrome = host.Start("chrome"), game = host.Start("game");
-            host.Write(Host.Player(chrome));
+            host.Write(Host.Player(chrome), game, true, true);
             var form = host.Open();
-            host.Write(host.Foreground(game, true, true).Prepend(Host.Player(chrome)).ToArray());
             Assert.True(Host.Until(Host.Locked));
             Assert.Contains("En jeu", Host.State(form));
-            host.Write(host.Foreground(game, false, true).Prepend(Host.Player(chrome)).ToArray());
+            host.Write(Host.Player(chrome), game, false, true);
             Assert.True(Host.Until(() => Host.Style() == 0x8));
             Assert.Contains("Menu / chat", Host.State(form));
         }
@@ -69,7 +68,7 @@ public class JobTests
         using (var host = new Host())
         {
             int chrome = host.Start("chrome"), game = host.Start("game"), factory = host.Start("FactoryGame");
-            host.Write(host.Foreground(game, true, false).Prepend(Host.Player(chrome)).ToArray());
+            host.Write(Host.Player(chrome), game, true, false);
             var form = host.Open();
             Host.Pump(1500);
             Assert.False(Host.Locked());
@@ -77,14 +76,14 @@ public class JobTests
             Assert.True(Host.Until(Host.Locked));
 
             int x = host.Screen.Left + host.Screen.Width / 2, y = host.Screen.Top + host.Screen.Height / 2;
-            host.Write(host.Foreground(factory, true, false, x + 19, y).Prepend(Host.Player(chrome)).ToArray());
+            host.Write(Host.Player(chrome), factory, true, false, x + 19, y);
             Assert.True(Host.Until(() => !Host.Locked()));
             Host.Pump(1000);
             Assert.False(Host.Locked());
-            host.Write(host.Foreground(factory, true, false, x + 18, y - 18).Prepend(Host.Player(chrome)).ToArray());
+            host.Write(Host.Player(chrome), factory, true, false, x + 18, y - 18);
             Assert.True(Host.Until(Host.Locked));
 
-            host.Write(host.Foreground(chrome, true, true).Prepend(Host.Player(chrome)).ToArray());
+            host.Write(Host.Player(chrome), chrome, true, true);
             Assert.True(Host.Until(() => !Host.Locked()));
             Host.Pump(1000);
             Assert.False(Host.Locked());
@@ -134,7 +133,7 @@ public class JobTests
         using (var host = new Host())
         {
             int chrome = host.Start("chrome"), game = host.Start("game");
-            host.Write(host.Foreground(game, true, true).Prepend(Host.Player(chrome, "vr")).ToArray());
+            host.Write(Host.Player(chrome, "vr"), game, true, true);
             var form = host.Open();
             Assert.True(Host.Until(() => Host.State(form).Contains("Détection suspendue")));
             Assert.Equal(0x8, Host.Style());
@@ -212,7 +211,7 @@ public class JobTests
     static MainForm Playing(Host host)
     {
         int chrome = host.Start("chrome"), game = host.Start("game");
-        host.Write(host.Foreground(game, true, true).Prepend(Host.Player(chrome)).ToArray());
+        host.Write(Host.Player(chrome), game, true, true);
         var form = host.Open();
         Assert.True(Host.Until(Host.Locked));
         return form;
