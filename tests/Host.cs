@@ -67,7 +67,7 @@ sealed class Host : IDisposable
 
     internal static void Pump(int milliseconds) { Until(() => false, milliseconds); }
 
-    internal static int Style() { return Win.GetWindowLong((IntPtr)PlayerHandle, Win.EX); }
+    internal static int Style() { return Win.GetWindowLong((IntPtr)PlayerHandle, Win.GwlExStyle); }
     internal static bool Locked() { return Style() == (0x8 | Overlay); }
 
     internal static T Field<T>(MainForm form, string name) { return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form); }
