@@ -17,11 +17,12 @@ internal static class Win {
  [DllImport("user32.dll",EntryPoint="GetWindowLongW")] internal static extern int GetWindowLong(IntPtr h,int n); [DllImport("user32.dll",EntryPoint="SetWindowLongW",SetLastError=true)] internal static extern int SetWindowLong(IntPtr h,int n,int value);
  [DllImport("user32.dll")] internal static extern bool SetLayeredWindowAttributes(IntPtr h,uint color,byte alpha,uint flags);
  [DllImport("dwmapi.dll")] internal static extern int DwmSetWindowAttribute(IntPtr h,int attr,ref int value,int size);
+ internal delegate bool Callback(IntPtr h,IntPtr data);
  /// <summary>
  /// The window caches its frame, so a new extended style takes effect only after SetWindowPos with
  /// frame-changed; the other flags keep its position, size, z-order and activation unchanged.
  /// </summary>
- internal delegate bool Callback(IntPtr h,IntPtr data); internal static void ApplyStyle(IntPtr h,int style){SetWindowLong(h,GwlExStyle,style);SetWindowPos(h,IntPtr.Zero,0,0,0,0,0x0004|0x0001|0x0002|0x0020|0x0010);}
+ internal static void ApplyStyle(IntPtr h,int style){SetWindowLong(h,GwlExStyle,style);SetWindowPos(h,IntPtr.Zero,0,0,0,0,0x0004|0x0001|0x0002|0x0020|0x0010);}
  /// <summary>
  /// Size must be set before GetCursorInfo, or the call fails.
  /// </summary>
@@ -51,7 +52,7 @@ internal static class Win {
  /// </summary>
  internal static int RestoreBits(int current,int original){return(current&~Mask)|(original&Mask);}
  /// <summary>
- /// Bit 8 of the extended style marks a topmost window. A candidate must also have "twitch" in its
+ /// Bit 0x8 of the extended style marks a topmost window. A candidate must also have "twitch" in its
  /// title, any case, the Chrome_WidgetWin_1 class, and run in a process named chrome.
  /// </summary>
  internal static bool Candidate(IntPtr h){if(!IsWindowVisible(h)||(GetWindowLong(h,GwlExStyle)&8)==0)return false;if(Title(h).IndexOf("twitch",StringComparison.OrdinalIgnoreCase)<0)return false;StringBuilder c=new StringBuilder(256);GetClassName(h,c,c.Capacity);if(c.ToString()!="Chrome_WidgetWin_1")return false;try{return Process.GetProcessById((int)Pid(h)).ProcessName.Equals("chrome",StringComparison.OrdinalIgnoreCase);}catch{return false;}}
