@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 internal sealed class MainForm : Form
 {
@@ -33,7 +32,7 @@ internal sealed class MainForm : Form
     private long hiddenSince = -1;
     private int ticks;
     private string activity = "";
-    private readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+    private readonly Stopwatch clock = Stopwatch.StartNew();
     private readonly bool previewMode;
 
     internal MainForm(bool preview = false, bool background = false)
@@ -152,7 +151,7 @@ internal sealed class MainForm : Form
         Win.EnumWindows((h, d) => { if (Win.Candidate(h)) found.Add(new Player { Handle = h, Pid = Win.Pid(h), Title = Win.Title(h) }); return true; }, IntPtr.Zero);
         // The selection is kept by handle across a rebuild. If it vanished and only one candidate
         // remains, that one is chosen automatically.
-        nint keep = selected == null ? IntPtr.Zero : selected.Handle;
+        IntPtr keep = selected == null ? IntPtr.Zero : selected.Handle;
         // The list is rebuilt only when the count, order, handle, pid or title differs. This
         // avoids flicker and losing the selection every second.
         bool changed = found.Count != players.Items.Count;
