@@ -15,13 +15,11 @@ static class Program {
     // Each failing group of checks returns its own nonzero exit code, so the code alone shows
     // which rule broke. Zero means every check passed.
     if (args.Length > 0 && args[0] == "--self-test") {
-      bool activeLock = Policy.WantLock(true, true, true);
-      bool cursorLock = Policy.CursorAllowsLock(true, 0, true, true, true);
-      if (!activeLock || Policy.WantLock(false, true, true) || Policy.WantLock(true, false, true) || Policy.WantLock(true, true, false)) return 3;
+      if (!Policy.WantLock(true, true, true) || Policy.WantLock(false, true, true) || Policy.WantLock(true, false, true) || Policy.WantLock(true, true, false)) return 3;
       if (Policy.Ready(-1, 500) || Policy.Ready(100, 449) || !Policy.Ready(100, 450)) return 4;
       if (Policy.CursorAllowsLock(true, 1, false, true, true) || Policy.CursorAllowsLock(true, 3, true, true, true) || Policy.CursorAllowsLock(true, 2, false, true, true)) return 10;
       if (Policy.CursorAllowsLock(false, 0, false, true, true) || Policy.CursorAllowsLock(true, 0, true, false, true) || Policy.CursorAllowsLock(true, 0, true, true, false)) return 11;
-      if (!cursorLock || !Policy.CursorAllowsLock(true, 0, false, false, false)) return 12;
+      if (!Policy.CursorAllowsLock(true, 0, true, true, true) || !Policy.CursorAllowsLock(true, 0, false, false, false)) return 12;
       if (!Policy.IsSatisfactory("FactoryGameSteam-Win64-Shipping", "") || !Policy.IsSatisfactory("FactoryGameEGS-Win64-Shipping", "") || Policy.IsSatisfactory("chrome", "Satisfactory sur Twitch")) return 13;
       if (!Policy.SatisfactoryAllowsLock(true, 0, true) || Policy.SatisfactoryAllowsLock(true, 1, true) || Policy.SatisfactoryAllowsLock(true, 0, false) || Policy.SatisfactoryAllowsLock(false, 0, true)) return 14;
       long hold = -1;
@@ -34,12 +32,11 @@ static class Program {
       if (Policy.Decide(true,true,true,500,ref hold) || !Policy.Decide(true,true,true,850,ref hold)) return 7;
       if (Policy.Decide(false,true,true,900,ref hold) || hold != -1) return 8;
       if (Policy.Decide(true,false,true,1000,ref hold) || hold != -1) return 9;
-      string presence;
-      Win.Playing(true, out presence); Win.Playing(false, out presence);
+      Win.Playing(true, out _); Win.Playing(false, out _);
       // RestoreBits must give back the original value even when that value already had overlay
       // bits set, and even when it is -1 with every bit set.
       foreach (int original in new int[] { 0, ExTopmost, ExLayered, OverlayBits, -1 }) {
-        if (Win.RestoreBits((original | OverlayBits), original) != original) return 1;
+        if (Win.RestoreBits(original | OverlayBits, original) != original) return 1;
       }
       using (var probe = new Form()) {
         IntPtr handle = probe.Handle;
@@ -74,9 +71,8 @@ static class Program {
       return 0;
     }
     bool created;
-    string uniqueName = @"Local\MiniTwitchDesktopPro";
     // The mutex is held for the whole run. Only the first launch creates it.
-    using (var mutex = new Mutex(true, uniqueName, out created)) {
+    using (var mutex = new Mutex(true, @"Local\MiniTwitchDesktopPro", out created)) {
       if (!created) {
         try {
           using (var show = EventWaitHandle.OpenExisting(@"Local\MiniTwitch.Show")) show.Set();
