@@ -36,6 +36,7 @@ internal static class Policy
     internal static bool Decide(bool automatic, bool hasPlayer, bool playing, long now, ref long since)
     {
         if (!WantLock(automatic, hasPlayer, playing)) { since = -1; return false; }
-        if (since < 0) since = now; return Ready(since, now);
+        if (since < 0) since = now;
+        return Ready(since, now);
     }
 }
